@@ -20,8 +20,6 @@ namespace SybeTor.SCCBridge
     public Installer()
     {
       InitializeComponent();
-      // The installer adds itself to its own Installers collection.
-      Installers.Add(this);
     }
 
     protected override void Dispose( bool disposing )
