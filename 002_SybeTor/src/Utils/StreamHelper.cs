@@ -31,8 +31,8 @@ namespace SybeTor.Utils
 			}
 		}
     /// <summary>
-    /// Reads both streams in 4 KB blocks. It returns false as soon as the block lengths or any
-    /// bytes differ, and returns true when both streams end together.
+    /// Reads both streams in 4 KB blocks. It returns true as soon as the block lengths or any
+    /// bytes differ, and returns false when both streams end together.
     /// </summary>
     public static bool IsDifferent(Stream stream1, Stream stream2)
     {
@@ -48,16 +48,16 @@ namespace SybeTor.Utils
         len2 = stream2.Read(buffer2, 0, bufferLength);
 
         // Compares the lengths returned by each Read call.
-        if (len1 != len2) return(false);
+        if (len1 != len2) return(true);
         if (len1 == 0) break;
       
         for (int i = 0; i < len1; i ++)
         {
-          if (buffer1[i] != buffer2[i]) return(false);
+          if (buffer1[i] != buffer2[i]) return(true);
         }
       }
 
-      return(true);
+      return(false);
     }
 		#endregion
 	}
