@@ -24,10 +24,15 @@ namespace SybeTor.Tests
       return client;
     }
 
+    static string Add(ServiceClient client, string path, string comments = "")
+    {
+      return client.Send("Add", first, "path", path, "comments", comments, "type", "TEXT");
+    }
+
     /// <summary>Adds a file with its first version and checks the second one in.</summary>
     static void AddTwoVersions(ServiceClient client, string path)
     {
-      client.Send("Add", first, "path", path, "comments", "added here", "type", "TEXT");
+      Add(client, path, "added here");
       client.Text("CheckOut", "path", path, "comment", "");
       client.Send("CheckIn", second, "path", path, "comments", "changed here");
     }
@@ -81,7 +86,7 @@ namespace SybeTor.Tests
       ServiceClient client = LoggedIn();
       byte[] binary = { 0, 1, 2, 255, 0, 7 };
 
-      Assert.NotEqual("0", client.Send("Add", first, "path", "/add/text.txt", "comments", "", "type", "TEXT"));
+      Assert.NotEqual("0", Add(client, "/add/text.txt"));
       Assert.NotEqual("0", client.Send("Add", binary, "path", "/add/data.bin", "comments", "", "type", "BINARY"));
       Assert.NotEqual("0", client.Text("Get", "path", "/add/text.txt"));
       Assert.Equal(first, client.Received);
@@ -96,7 +101,7 @@ namespace SybeTor.Tests
     public void ChecksOutAndIn()
     {
       ServiceClient client = LoggedIn();
-      client.Send("Add", first, "path", "/checkout/f.txt", "comments", "", "type", "TEXT");
+      Add(client, "/checkout/f.txt");
 
       client.Text("CheckOut", "path", "/checkout/f.txt", "comment", "");
       Assert.Equal(first, client.Received);
@@ -135,7 +140,7 @@ namespace SybeTor.Tests
     public void ListsWhatIsStored()
     {
       ServiceClient client = LoggedIn();
-      client.Send("Add", first, "path", "/list/a.txt", "comments", "", "type", "TEXT");
+      Add(client, "/list/a.txt");
       AddTwoVersions(client, "/list/sub/b.txt");
       client.Send("Add", new byte[] { 0, 1 }, "path", "/list/sub/c.bin", "comments", "", "type", "BINARY");
 
@@ -172,7 +177,7 @@ namespace SybeTor.Tests
     public void DeleteKeepsTheItemUntilItIsRecoveredOrDestroyed()
     {
       ServiceClient client = LoggedIn();
-      client.Send("Add", first, "path", "/delete/f.txt", "comments", "", "type", "TEXT");
+      Add(client, "/delete/f.txt");
 
       client.Text("Delete", "path", "/delete/f.txt", "permanently", false);
       Assert.Equal("true", client.Text("IsControlled", "path", "/delete/f.txt"));
@@ -190,7 +195,7 @@ namespace SybeTor.Tests
     public void LabelNamesAVersion()
     {
       ServiceClient client = LoggedIn();
-      client.Send("Add", first, "path", "/label/f.txt", "comments", "", "type", "TEXT");
+      Add(client, "/label/f.txt");
       client.Text("CreateLabel", "path", "/label/f.txt", "label", "release 1");
       client.Text("CheckOut", "path", "/label/f.txt", "comment", "");
       client.Send("CheckIn", second, "path", "/label/f.txt", "comments", "");
@@ -205,7 +210,7 @@ namespace SybeTor.Tests
     public void ShareLinksAFileIntoTwoProjectsUntilBranched()
     {
       ServiceClient client = LoggedIn();
-      client.Send("Add", first, "path", "/share/a/f.txt", "comments", "", "type", "TEXT");
+      Add(client, "/share/a/f.txt");
       client.Text("CreateProject", "path", "/share/b", "comments", "");
 
       client.Text("Share", "project", "/share/b", "path", "/share/a/f.txt", "comments", "");
@@ -236,7 +241,7 @@ namespace SybeTor.Tests
     public void MoveTakesAProjectUnderAnother()
     {
       ServiceClient client = LoggedIn();
-      client.Send("Add", first, "path", "/move/a/sub/f.txt", "comments", "", "type", "TEXT");
+      Add(client, "/move/a/sub/f.txt");
       client.Text("CreateProject", "path", "/move/b", "comments", "");
 
       client.Text("Move", "path", "/move/a/sub", "project", "/move/b");
