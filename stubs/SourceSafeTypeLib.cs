@@ -319,7 +319,7 @@ namespace SourceSafeTypeLib
     public void Checkout(string Comment, string Local, int Flags)
     {
       node.Body.Checkouts.Add(new Checkout(db.user));
-      new VSSItem(db, node, 0).Get(ref Local, Flags);
+      File.WriteAllBytes(Local, Latest());
     }
 
     public void Checkin(string Comment, string Local, int Flags)
@@ -331,7 +331,7 @@ namespace SourceSafeTypeLib
     public void UndoCheckout(string Local, int Flags)
     {
       EndCheckout();
-      new VSSItem(db, node, 0).Get(ref Local, Flags);
+      File.WriteAllBytes(Local, Latest());
     }
 
     public void Label(string Label, string Comment)
