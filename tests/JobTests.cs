@@ -171,6 +171,12 @@ namespace SybeTor.Tests
       Assert.All(entries, entry => Assert.NotEqual("0", Field(entry, "Timestamp")));
 
       Assert.Empty(client.Fetch("OpenHistory", "path", "/history", "recursive", true, "startDate", -1, "endDate", before));
+
+      // A newer project entry past the end date does not hide an older one with the same label.
+      long added = DateTime.Now.Ticks;
+      Add(client, "/history/g.txt");
+      Assert.Contains(client.Fetch("OpenHistory", "path", "/history", "recursive", false, "startDate", -1, "endDate", added),
+        entry => Field(entry, "Path") == "/history");
     }
 
     [Fact]

@@ -867,8 +867,7 @@ namespace SybeTor.SCCBridge
         string versionHash;
 
         // Only entries about the project itself are reported. The same spec and label pair is
-        // reported once, at the first entry for that pair, even if that entry falls outside the
-        // date range.
+        // reported once, at the first entry for that pair within the date range.
         string projectHash = root.Spec;
         foreach (
           IVSSVersion ssHistory in root.get_Versions((int)(VSSFlags.VSSFLAG_HISTIGNOREFILES | VSSFlags.VSSFLAG_RECURSNO))
@@ -881,10 +880,9 @@ namespace SybeTor.SCCBridge
 
             if (!addedLabels.ContainsKey(versionHash))
             {
-              addedLabels[versionHash] = null;
-              
               if (IsValidDate(ssHistory, startDate, endDate))
               {
+                addedLabels[versionHash] = null;
                 SCCItem item = GetMainInfo(pinnedFile);
 
                 item.Timestamp = ssHistory.Date.ToFileTime();
