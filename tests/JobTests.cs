@@ -262,6 +262,14 @@ namespace SybeTor.Tests
       byte[] changed = (byte[])second.Clone();
       changed[5] ^= 1;
       Assert.True(StreamHelper.IsDifferent(new MemoryStream(second), new MemoryStream(changed)));
+      Assert.False(StreamHelper.IsDifferent(new ShortReadStream(second), new MemoryStream(second)));
+    }
+
+    /// <summary>Returns at most 10 bytes a Read, as a network stream may.</summary>
+    class ShortReadStream : MemoryStream
+    {
+      public ShortReadStream(byte[] data) : base(data) { }
+      public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, 10)); }
     }
   }
 }

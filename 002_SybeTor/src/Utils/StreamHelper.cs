@@ -31,8 +31,9 @@ namespace SybeTor.Utils
 			}
 		}
     /// <summary>
-    /// Reads both streams in 4 KB blocks. It returns true as soon as the block lengths or any
-    /// bytes differ, and returns false when both streams end together.
+    /// Reads both streams in 4 KB blocks, each filled unless its stream ends. It returns true as
+    /// soon as the block lengths or any bytes differ, and returns false when both streams end
+    /// together.
     /// </summary>
     public static bool IsDifferent(Stream stream1, Stream stream2)
     {
@@ -44,10 +45,9 @@ namespace SybeTor.Utils
       
       while (true)
       {
-        len1 = stream1.Read(buffer1, 0, bufferLength);
-        len2 = stream2.Read(buffer2, 0, bufferLength);
+        len1 = ReadBlock(stream1, buffer1);
+        len2 = ReadBlock(stream2, buffer2);
 
-        // Compares the lengths returned by each Read call.
         if (len1 != len2) return(true);
         if (len1 == 0) break;
       
@@ -58,6 +58,20 @@ namespace SybeTor.Utils
       }
 
       return(false);
+    }
+
+    /// <summary>
+    /// Reads until the buffer is full or the stream ends, as one Read may return fewer bytes.
+    /// </summary>
+    private static int ReadBlock(Stream stream, byte[] buffer)
+    {
+      int len = 0, got;
+
+      while (len < buffer.Length && (got = stream.Read(buffer, len, buffer.Length - len)) > 0)
+      {
+        len += got;
+      }
+      return(len);
     }
 		#endregion
 	}
