@@ -133,7 +133,7 @@ namespace SybeTor.SCCBridge
 
       // The trailing "/" makes GetParent treat the whole path as projects to create, e.g. "/a/b"
       // becomes "/a/b/".
-      VSSItem vssProject = GetParent(Path + "/");
+      VSSItem vssProject = GetParent(Path + "/", Comment);
     }
 
     public long Add(string Path, string Local, string Comment, FileType type)
@@ -141,7 +141,7 @@ namespace SybeTor.SCCBridge
       CheckConnection();
 
       // Any missing intermediate projects are created before the file is added.
-      VSSItem vssProject = GetParent(Path);
+      VSSItem vssProject = GetParent(Path, "");
 			
       VSSFlags binaryFlags;
 
@@ -260,10 +260,11 @@ namespace SybeTor.SCCBridge
 
     public SCCItem QueryItemInfo(SCCItem Item)
     {
+      CheckConnection();
+
       // Item.Path has no "$" prefix, while SourceSafe specs do, e.g. "/a/f.txt" corresponds to
       // "$/a/f.txt".
       string itemWhat = "$" + Item.Path;
-      // This method calls no CheckConnection, so it needs an open database.
       VSSItem vssItem = getVSSItem(Item.Path, Item.IsPinned == PinState.Unknown, Item.Version);
 
       // A zero timestamp means the history details are still missing. Only the history entry for
@@ -342,8 +343,7 @@ namespace SybeTor.SCCBridge
         System.Runtime.InteropServices.Marshal.ReleaseComObject(Repository);
       }
 
-      Repository = new VSSDatabase();
-      Repository.Open(database, userName, password);
+      Login(userName, password, database);
 
       ArrayList result = new ArrayList();
       VSSItem root = getVSSItem(Path, true);
@@ -501,10 +501,10 @@ namespace SybeTor.SCCBridge
 
     /// <summary>
     /// Walks up the path to the deepest existing project, then creates each missing project below
-    /// it. For "/a/b/c.txt" where only "$/a" exists, it creates "b" and returns "$/a/b". The last
+    /// it with Comment. For "/a/b/c.txt" where only "$/a" exists, it creates "b" and returns "$/a/b". The last
     /// path segment is never created.
     /// </summary>
-    private VSSItem GetParent(string Path)
+    private VSSItem GetParent(string Path, string Comment)
     {
       string[] path = Path.Split('/');
 
@@ -535,7 +535,7 @@ namespace SybeTor.SCCBridge
 
       for (; index < path.Length - 1; index++)
       {
-        vssProject = vssProject.NewSubproject(path[index], "");
+        vssProject = vssProject.NewSubproject(path[index], Comment);
       }
       return(vssProject);
     }
