@@ -501,8 +501,8 @@ namespace SybeTor.SCCBridge
 
     /// <summary>
     /// Walks up the path to the deepest existing project, then creates each missing project below
-    /// it with Comment. For "/a/b/c.txt" where only "$/a" exists, it creates "b" and returns "$/a/b". The last
-    /// path segment is never created.
+    /// it with Comment. For "/a/b/c.txt" where only "$/a" exists, it creates "b" and returns
+    /// "$/a/b". The last path segment is never created.
     /// </summary>
     private VSSItem GetParent(string Path, string Comment)
     {
