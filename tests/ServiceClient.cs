@@ -12,12 +12,12 @@ namespace SybeTor.Tests
   using System.Xml.Linq;
 
   /// <summary>
-  /// Starts Repository.asmx with 001_SybeTorBridgeServer/start on ports of its own, and stops it.
+  /// Starts Repository.asmx with SybeTor.BridgeServer/start on ports of its own, and stops it.
   /// </summary>
   public class Service : IDisposable
   {
     public const string Url = "http://127.0.0.1:18080/Repository.asmx";
-    static readonly string start = Path.Combine(Root(AppDomain.CurrentDomain.BaseDirectory), "001_SybeTorBridgeServer", "start");
+    static readonly string start = Path.Combine(Root(AppDomain.CurrentDomain.BaseDirectory), "SybeTor.BridgeServer", "start");
 
     public Service()
     {
@@ -45,7 +45,7 @@ namespace SybeTor.Tests
 
     static string Root(string folder)
     {
-      return Directory.Exists(Path.Combine(folder, "001_SybeTorBridgeServer")) ? folder : Root(Path.GetDirectoryName(folder.TrimEnd('/')));
+      return Directory.Exists(Path.Combine(folder, "SybeTor.BridgeServer")) ? folder : Root(Path.GetDirectoryName(folder.TrimEnd('/')));
     }
   }
 
