@@ -360,8 +360,8 @@ namespace SybeTor.SCCBridge
       // The boolean argument is false, so deleted items are not found here.
       VSSItem vssFile = Repository.get_VSSItem("$" + Path, false);
 
-      // Type 0 is a project, which has no versions to fetch.
-      if (vssFile.Type == 0)
+      // A project has no versions to fetch.
+      if (vssFile.Type == (int)VSSItemType.VSSITEM_PROJECT)
         throw new System.InvalidOperationException("Operation is allowed only for files");
 
       IVSSItem vssVersion = vssFile.get_Version(Version);
@@ -484,7 +484,7 @@ namespace SybeTor.SCCBridge
       long timestamp = 0;
       long version = ssItem.VersionNumber;
       string itemSpec = ssItem.Spec;
-      VSSFlags flags = ssItem.Type == 1 ? 0 : VSSFlags.VSSFLAG_HISTIGNOREFILES | VSSFlags.VSSFLAG_RECURSNO;
+      VSSFlags flags = ssItem.Type == (int)VSSItemType.VSSITEM_FILE ? 0 : VSSFlags.VSSFLAG_HISTIGNOREFILES | VSSFlags.VSSFLAG_RECURSNO;
 
       foreach (
         IVSSVersion ssHistory in ssItem.get_Versions((int)flags)
@@ -645,19 +645,18 @@ namespace SybeTor.SCCBridge
 
         if (action.StartsWith(pinPrefix))
         {
-          // 7 is the length of "Pinned " and 9 is the length of "Unpinned ", so each key is the
-          // spec of the pinned or unpinned item. An action that starts with "Pinned " but has no "
-          // to version " part would make Substring throw.
-          string hash = action.Substring(7, action.IndexOf(pinComment) - 7);
+          // Each key is the spec of the pinned or unpinned item. An action that starts with "Pinned "
+          // but has no " to version " part would make Substring throw.
+          string hash = action.Substring(pinPrefix.Length, action.IndexOf(pinComment) - pinPrefix.Length);
 
           if (!toRemove.ContainsKey(hash))
           {
-            result[action.Substring(7)] = null;
+            result[action.Substring(pinPrefix.Length)] = null;
           }
         }
         else if (action.StartsWith(unpinPrefix))
         {
-          toRemove[action.Substring(9)] = null;
+          toRemove[action.Substring(unpinPrefix.Length)] = null;
         }
       }
 
@@ -766,7 +765,7 @@ namespace SybeTor.SCCBridge
       Item.Version = ssItem.VersionNumber.ToString();
       // Drops the leading "$" so Path matches the form callers pass in.
       Item.Path = ssItem.Spec.Substring(1);
-      Item.IsFile = 1 == ssItem.Type;
+      Item.IsFile = (int)VSSItemType.VSSITEM_FILE == ssItem.Type;
       Item.CheckedBy = "";
 
       if (ssItem.Deleted)
@@ -898,16 +897,16 @@ namespace SybeTor.SCCBridge
             string action = ssHistory.Action;
             if (action.StartsWith(pinPrefix))
             {
-              string hash = action.Substring(7, action.IndexOf(pinComment) - 7);
+              string hash = action.Substring(pinPrefix.Length, action.IndexOf(pinComment) - pinPrefix.Length);
 
               if (!toRemove.ContainsKey(hash))
               {
-                pinned[action.Substring(7)] = null;
+                pinned[action.Substring(pinPrefix.Length)] = null;
               }
             }
             else if (action.StartsWith(unpinPrefix))
             {
-              toRemove[action.Substring(9)] = null;
+              toRemove[action.Substring(unpinPrefix.Length)] = null;
             }
           }
         }
