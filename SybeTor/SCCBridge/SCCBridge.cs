@@ -133,7 +133,7 @@ namespace SybeTor.SCCBridge
 
       // The trailing "/" makes GetParent treat the whole path as projects to create, e.g. "/a/b"
       // becomes "/a/b/".
-      VSSItem vssProject = GetParent(Path + "/", Comment);
+      GetParent(Path + "/", Comment);
     }
 
     public long Add(string Path, string Local, string Comment, FileType type)
@@ -458,7 +458,7 @@ namespace SybeTor.SCCBridge
 			
       // getVSSItem returns null whenever the item is found neither as a live item nor as a deleted
       // one.
-      return(null == getVSSItem(Path, false) ? false : true);
+      return(null != getVSSItem(Path, false));
     }
   #endregion
 
@@ -591,7 +591,7 @@ namespace SybeTor.SCCBridge
       if (null == Item)
         return false;
 
-      bool isFile = (((int)Item.Type) == (int)VSSItemType.VSSITEM_FILE);
+      bool isFile = (Item.Type == (int)VSSItemType.VSSITEM_FILE);
 
       if (isFile)
       {
@@ -607,7 +607,7 @@ namespace SybeTor.SCCBridge
         // Check Directory Rights
         if (Repository.ProjectRightsEnabled)
         {
-          VSSUser ssUser = (VSSUser)Repository.get_User(userName);
+          VSSUser ssUser = Repository.get_User(userName);
           if (ssUser.get_ProjectRights(Item.Spec) == 0)
             return false;
         }
