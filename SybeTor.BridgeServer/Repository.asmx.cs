@@ -179,7 +179,7 @@ namespace SybeTor.BridgeServer
 
 				Log("{0} connected to {1}, time offset={2}", username, database, timeStampOffset);
 
-				// retrun TimeStampOffset
+				// return TimeStampOffset
 				return timeStampOffset;
 			}
 			catch (Exception e)
