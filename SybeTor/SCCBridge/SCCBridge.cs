@@ -264,7 +264,7 @@ namespace SybeTor.SCCBridge
 
       // Item.Path has no "$" prefix, while SourceSafe specs do, e.g. "/a/f.txt" corresponds to
       // "$/a/f.txt".
-      string itemWhat = "$" + Item.Path;
+      string itemSpec = "$" + Item.Path;
       VSSItem vssItem = getVSSItem(Item.Path, Item.IsPinned == PinState.Unknown, Item.Version);
 
       // A zero timestamp means the history details are still missing. Only the history entry for
@@ -280,7 +280,7 @@ namespace SybeTor.SCCBridge
         {
           if (0 == Item.Timestamp && versionNumber == ssHistory.VersionNumber)
           {
-            if (itemWhat == ssHistory.VSSItem.Spec)
+            if (itemSpec == ssHistory.VSSItem.Spec)
             {
               Item.Label = ssHistory.Label;
               Item.Action = ssHistory.Action;
@@ -300,10 +300,10 @@ namespace SybeTor.SCCBridge
         {
           VSSItem project = vssItem.Parent;
 
-          string strPinComment = "Pinned " + itemWhat +
+          string pinAction = "Pinned " + itemSpec +
             " to version " + Item.Version;
 
-          string strUnpinComment = "Unpinned " + itemWhat;
+          string unpinAction = "Unpinned " + itemSpec;
 
           foreach (
             IVSSVersion ssHistory in project.get_Versions((int)(VSSFlags.VSSFLAG_RECURSNO | VSSFlags.VSSFLAG_HISTIGNOREFILES))
@@ -313,11 +313,11 @@ namespace SybeTor.SCCBridge
             {
               string action = ssHistory.Action;
 
-              if (action == strPinComment)
+              if (action == pinAction)
               {
                 Item.IsPinned = PinState.Pinned;
               }
-              else if (action == strUnpinComment)
+              else if (action == unpinAction)
               {
                 Item.IsPinned = PinState.Unpinned;
               }
@@ -862,27 +862,27 @@ namespace SybeTor.SCCBridge
         Hashtable addedLabels = new Hashtable();
         Hashtable pinned = new Hashtable();
         string pinComment = " to version ";
-        VSSItem pinnedFile;
+        VSSItem versionItem;
         string versionHash;
 
         // Only entries about the project itself are reported. The same spec and label pair is
         // reported once, at the first entry for that pair within the date range.
-        string projectHash = root.Spec;
+        string projectSpec = root.Spec;
         foreach (
           IVSSVersion ssHistory in root.get_Versions((int)(VSSFlags.VSSFLAG_HISTIGNOREFILES | VSSFlags.VSSFLAG_RECURSNO))
           )
         {
-          pinnedFile = ssHistory.VSSItem;
-          if (pinnedFile.Spec == projectHash)
+          versionItem = ssHistory.VSSItem;
+          if (versionItem.Spec == projectSpec)
           {
-            versionHash = pinnedFile.Spec + "," + ssHistory.Label;
+            versionHash = versionItem.Spec + "," + ssHistory.Label;
 
             if (!addedLabels.ContainsKey(versionHash))
             {
               if (IsValidDate(ssHistory, startDate, endDate))
               {
                 addedLabels[versionHash] = null;
-                SCCItem item = GetMainInfo(pinnedFile);
+                SCCItem item = GetMainInfo(versionItem);
 
                 item.Timestamp = ssHistory.Date.ToFileTime();
                 item.Action = ssHistory.Action;
